@@ -682,7 +682,8 @@ namespace App.Licensing
         }
 
         /// <summary>
-        /// Column order is kept as a comma-separated list of data property names; each name found
+        /// Column order is kept as a list of data property names joined by Strings.ape(), the
+        /// separator SaveColumnOrder writes; each name found
         /// gets the next display index, and unknown names are skipped without taking an index.
         /// </summary>
         void RestoreColumnOrder()
@@ -695,7 +696,7 @@ namespace App.Licensing
             try
             {
                 int index = 0;
-                foreach (string name in order.Split(new[] { ',' }))
+                foreach (string name in order.Split(new[] { Strings.ape() }, StringSplitOptions.None))
                 {
                     foreach (DataGridViewColumn c in resView.Columns)
                     {

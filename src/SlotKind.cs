@@ -8,5 +8,5 @@ namespace App.Licensing
     /// <summary>
     /// Declaration order sets the values, so Low &lt; Maximum compares correctly.
     /// </summary>
-    enum Level { Low, Medium, High, Maximum }
+    enum Level { Low, Medium, High, Maximum, Unknown, Valid, Grace, Expired }
 }
