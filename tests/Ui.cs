@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -15,10 +16,23 @@ using Xunit;
 namespace KnxScanner.Tests
 {
     /// <summary>
-    /// Runs a test body on its own UI thread against a fresh app-data folder and settings.
+    /// Runs each test body on one UI thread against a fresh app-data folder and settings.
     /// </summary>
     internal static class Ui
     {
+        /// <summary>
+        /// One UI thread serves every test, since Mono posts all async continuations of the
+        /// window to the thread that first used its synchronization context.
+        /// </summary>
+        static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static Ui()
+        {
+            var thread = new Thread(() => { foreach (Action test in Work.GetConsumingEnumerable()) test(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         /// <summary>
@@ -36,20 +50,23 @@ namespace KnxScanner.Tests
             settings.UpdateUrl = "http://127.0.0.1:9/update.json";
             settings.Title = "lo";
             settings.ShowPreview = true;
+            SettingsStore.Save();
             Exception? error = null;
-            var thread = new Thread(() =>
+            using (var done = new ManualResetEventSlim())
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                try { body(settings); }
-                catch (Exception e) { error = e; }
-                finally
+                Work.Add(() =>
                 {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    try { body(settings); }
+                    catch (Exception e) { error = e; }
+                    finally
+                    {
+                        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) { f.Close(); f.Dispose(); }
+                        done.Set();
+                    }
+                });
+                done.Wait();
+            }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 

@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using App.Licensing;
+using Xunit;
+using static a.Strings;
+using static KnxScanner.Tests.Ui;
+
+namespace KnxScanner.Tests
+{
+    public class GridTests
+    {
+        static DataGridView Grid(MainForm form, params KnxDevice[] found)
+        {
+            Call(form, "ShowDevices", found.ToList());
+            return Get<DataGridView>(form, "resView");
+        }
+
+        static DataGridViewCell Cell(DataGridView grid, int row, string column) =>
+            grid.Rows[row].Cells.Cast<DataGridViewCell>().Single(c => c.OwningColumn.DataPropertyName == column);
+
+        static string Tip(MainForm form, DataGridViewCell cell)
+        {
+            ConstructorInfo ctor = typeof(DataGridViewCellToolTipTextNeededEventArgs).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0];
+            var args = (DataGridViewCellToolTipTextNeededEventArgs)ctor.Invoke(ctor.GetParameters()
+                .Select(p => p.Name == "rowIndex" ? cell.RowIndex : p.Name == "columnIndex" ? (object)cell.ColumnIndex : null).ToArray());
+            Call(form, "ResCell_Tip", null, args);
+            return args.ToolTipText;
+        }
+
+        [Fact]
+        public void ColumnClickSortsByTheRawValue() => Run(settings =>
+        {
+            MainForm form = Shown();
+            DataGridView grid = Grid(form, new KnxDevice { ResponseMs = 100 }, new KnxDevice { ResponseMs = 3 }, new KnxDevice { ResponseMs = 20 });
+            int column = Cell(grid, 0, apa()).ColumnIndex;
+            long[] Order() => grid.Rows.Cast<DataGridViewRow>().Select(r => ((KnxDevice)r.DataBoundItem).ResponseMs).ToArray();
+            void HeaderClick() => Call(grid, "OnColumnHeaderMouseClick",
+                new DataGridViewCellMouseEventArgs(column, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));
+
+            HeaderClick();
+            Assert.Equal(new long[] { 3, 20, 100 }, Order());
+            HeaderClick();
+            Assert.Equal(new long[] { 100, 20, 3 }, Order());
+        });
+
+        [Fact]
+        public void CellsAreFormattedAndExplainedByTooltips() => Run(settings =>
+        {
+            MainForm form = Shown();
+            DataGridView grid = Grid(form,
+                new KnxDevice { ResponseMs = 12, Secure = true, SecuredServices = "04v1", Medium = ada() + abw() + "(twisted pair)" },
+                new KnxDevice { Secure = true, Medium = "7" },
+                new KnxDevice { Medium = "(x)(y)" });
+
+            Assert.Equal(string.Format(apf(), 12L), Cell(grid, 0, apa()).FormattedValue);
+            Assert.Equal(agc(), Cell(grid, 0, agc()).FormattedValue);
+            Assert.Equal(abc(), Cell(grid, 2, agc()).FormattedValue);
+            Assert.Equal(ada(), Cell(grid, 0, afn()).FormattedValue);
+            Assert.Equal("7", Cell(grid, 1, afn()).FormattedValue);
+
+            Assert.Equal(aio(), Tip(form, Cell(grid, 0, afn())));
+            Assert.Equal("7", Tip(form, Cell(grid, 1, afn())));
+            Assert.Equal("x)(y", Tip(form, Cell(grid, 2, afn())));
+            Assert.Equal(ago(), Tip(form, Cell(grid, 0, agc())));
+            Assert.Equal(agl(), Tip(form, Cell(grid, 1, agc())));
+            Assert.Null(Tip(form, Cell(grid, 2, agc())));
+        });
+
+        [Fact]
+        public void ProgrammingModeRowsGetWarningColours() => Run(settings =>
+        {
+            MainForm form = Shown();
+            DataGridView grid = Grid(form, new KnxDevice { ProgrammingMode = true }, new KnxDevice());
+
+            Assert.Equal(ThemePalettes.Current.WarningSurface, grid.Rows[0].DefaultCellStyle.BackColor);
+            Assert.Equal(ThemePalettes.Current.WarningText, grid.Rows[0].DefaultCellStyle.ForeColor);
+            Assert.Equal(ThemePalettes.Current.Surface, grid.Rows[1].DefaultCellStyle.BackColor);
+        });
+
+        [Fact]
+        public void CopyPutsTheValueOrTheRowOnTheClipboard() => Run(settings =>
+        {
+            MainForm form = Shown();
+            DataGridView grid = Grid(form, new KnxDevice { IndividualAddress = "1.1.7", Name = "Dimmer", IP = "127.0.0.9", ResponseMs = 5 });
+            Call(form, "ResCell_ContextMenu", null, new DataGridViewCellContextMenuStripNeededEventArgs(Cell(grid, 0, afd()).ColumnIndex, 0));
+
+            Get<ToolStripMenuItem>(form, "miMarker").PerformClick();
+            Assert.Equal("Dimmer", Clipboard.GetText());
+            Get<ToolStripMenuItem>(form, "miRow").PerformClick();
+            Assert.StartsWith("1.1.7" + apg() + "Dimmer" + apg() + "127.0.0.9", Clipboard.GetText());
+        });
+    }
+}
