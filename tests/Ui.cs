@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -36,21 +37,29 @@ namespace KnxScanner.Tests
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         /// <summary>
-        /// Points the app-data folder at a new temporary folder, drops the loaded settings and
-        /// gives the body the new settings, with the update check pointed at a closed local port,
-        /// the loopback adapter chosen and the welcome marked as shown.
+        /// Points the app-data folder at a new temporary folder and gives fresh saved settings,
+        /// with the update check pointed at a closed local port, the loopback adapter chosen and
+        /// the welcome marked as shown.
         /// </summary>
-        public static void Run(Action<AppSettings> body)
+        public static AppSettings Fresh()
         {
             string home = Path.Combine(Path.GetTempPath(), "knx-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-            typeof(SettingsStore).GetField("current", Any).SetValue(null, null);
-            AppSettings settings = SettingsStore.GetCurrent();
+            AppSettings settings = Reload();
             settings.UpdateUrl = "http://127.0.0.1:9/update.json";
             settings.Title = "lo";
             settings.ShowPreview = true;
             SettingsStore.Save();
+            return settings;
+        }
+
+        /// <summary>
+        /// Runs the body on the UI thread with fresh settings.
+        /// </summary>
+        public static void Run(Action<AppSettings> body)
+        {
+            AppSettings settings = Fresh();
             Exception? error = null;
             using (var done = new ManualResetEventSlim())
             {
@@ -99,6 +108,43 @@ namespace KnxScanner.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>
+        /// Runs open, which shows a modal dialog of type T, and meanwhile hands the dialog to use;
+        /// the dialog is closed afterwards unless use closed it.
+        /// </summary>
+        public static void Modal<T>(Action open, Action<T> use) where T : Form
+        {
+            Exception? error = null;
+            var clock = Stopwatch.StartNew();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (_, __) =>
+                {
+                    T? dialog = Application.OpenForms.OfType<T>().FirstOrDefault();
+                    if (dialog == null && clock.ElapsedMilliseconds < 15000) return;
+                    timer.Stop();
+                    try { use(dialog ?? throw new InvalidOperationException(typeof(T).Name + " did not open")); }
+                    catch (Exception e) { error = e; }
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.Close();
+                };
+                timer.Start();
+                open();
+            }
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        public static IEnumerable<T> All<T>(Control root) where T : Control =>
+            root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c)));
+
+        public static void Click(Control root, string textKey) =>
+            Click(All<ThemedButton>(root).Single(b => b.Text == Localizer.Translate(textKey)));
+
+        public static void Settle(int ms)
+        {
+            var clock = Stopwatch.StartNew();
+            Pump(() => clock.ElapsedMilliseconds >= ms);
         }
 
         public static T Get<T>(object target, string name) =>
