@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using App.Licensing;
@@ -164,12 +165,21 @@ namespace KnxScanner
         }
     }
 
-    internal sealed class UpdateForm : Form { public UpdateForm(Icon icon, UpdateInfo? info, string? message) { Icon = icon; } }
-    internal sealed class UpdateInfo { public string Version { get; set; } = string.Empty; }
-    internal static class UpdateChecker
+    /// <summary>
+    /// The version and notes of an available update, with a button that opens its download
+    /// address, which is shown too; without an update it shows the message, or that none is known.
+    /// </summary>
+    internal sealed class UpdateForm : ThemedDialog
     {
-        public static UpdateInfo? LatestUpdate { get; private set; }
-        public static string FormatCurrentVersion() => string.Empty;
-        public static System.Threading.Tasks.Task<UpdateInfo?> CheckForUpdateAsync(string current) => System.Threading.Tasks.Task.FromResult<UpdateInfo?>(null);
+        public UpdateForm(Icon icon, UpdateInfo? info, string? message) : base(icon, Strings.abd())
+        {
+            Info(Strings.akn(), info?.Version ?? string.Empty);
+            Info(Strings.abg(), info?.Notes ?? message ?? Localizer.Translate(Strings.akz()));
+            Button(Strings.akw(), (_, __) => Close());
+            if (info == null) return;
+            Info(Strings.ale(), info.Url);
+            // Without a program for web addresses the button does nothing; the address stays shown.
+            Button(Strings.akt(), (_, __) => { try { Process.Start(info.Url); } catch (System.ComponentModel.Win32Exception) { } });
+        }
     }
 }
