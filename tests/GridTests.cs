@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -66,6 +67,36 @@ namespace KnxScanner.Tests
             Assert.Equal(ago(), Tip(form, Cell(grid, 0, agc())));
             Assert.Equal(agl(), Tip(form, Cell(grid, 1, agc())));
             Assert.Null(Tip(form, Cell(grid, 2, agc())));
+        });
+
+        [Fact]
+        public void RoleAndSecureCellsArePaintedAsChips() => Run(settings =>
+        {
+            MainForm form = Shown();
+            DataGridView grid = Grid(form, new KnxDevice { Role = acd() + ach() + acf(), Secure = true });
+            Color[] Paint(string column)
+            {
+                DataGridViewCell cell = Cell(grid, 0, column);
+                var bounds = new Rectangle(0, 0, 300, 38);
+                using var bitmap = new Bitmap(bounds.Width, bounds.Height);
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    var e = new DataGridViewCellPaintingEventArgs(grid, g, bounds, bounds, 0, cell.ColumnIndex, DataGridViewElementStates.None,
+                        cell.Value, cell.FormattedValue, string.Empty, cell.InheritedStyle, new DataGridViewAdvancedBorderStyle(), DataGridViewPaintParts.All);
+                    Call(form, "ResCell_Paint", null, e);
+                    Assert.True(e.Handled);
+                }
+                return Enumerable.Range(0, bounds.Width * bounds.Height).Select(i => bitmap.GetPixel(i % bounds.Width, i / bounds.Width)).ToArray();
+            }
+
+            // Each role part gets its own chip, tinted with its accent over the row's background.
+            Color background = grid.Rows[0].Selected ? Cell(grid, 0, afl()).InheritedStyle.SelectionBackColor : ThemePalettes.Current.Surface;
+            bool Tinted(Color p, Color accent) => new[] { (p.R, background.R, accent.R), (p.G, background.G, accent.G), (p.B, background.B, accent.B) }
+                .All(c => System.Math.Abs(c.Item1 - (c.Item2 + (c.Item3 - c.Item2) * 28 / 255.0)) < 3);
+            Color[] role = Paint(afl());
+            Assert.Contains(role, p => Tinted(p, ThemePalettes.Current.AccentPressed));
+            Assert.Contains(role, p => Tinted(p, ThemePalettes.Current.Info));
+            Assert.Contains(Paint(agc()), p => p.ToArgb() == ThemePalettes.Current.Link.ToArgb());
         });
 
         [Fact]
