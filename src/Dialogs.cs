@@ -40,6 +40,16 @@ namespace KnxScanner
             base.OnLoad(e);
         }
 
+        /// <summary>
+        /// Escape closes the dialog, as its caption's close button does.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData != Keys.Escape) return base.ProcessDialogKey(keyData);
+            Close();
+            return true;
+        }
+
         protected T Row<T>(string labelKey, T control) where T : Control
         {
             rows.Controls.Add(new Label { Text = Localizer.Translate(labelKey), AutoSize = true, Anchor = AnchorStyles.Left });

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -78,7 +79,7 @@ namespace KnxScanner
                 {
                     token.ThrowIfCancellationRequested();
                     var readable = new List<Socket>(sockets);
-                    Socket.Select(readable, null, null, (int)System.Math.Min(left, 50) * 1000);
+                    Socket.Select(readable, null, null, (int)Math.Min(left, 50) * 1000);
                     foreach (Socket socket in readable)
                     {
                         EndPoint from = new IPEndPoint(IPAddress.Any, 0);
