@@ -74,11 +74,13 @@ namespace KnxScanner
             }
         }
 
+        private static string FilePath => Path.Combine(Folder, SettingsFileName);
+
         public static AppSettings GetCurrent()
         {
             if (current == null)
             {
-                try { current = Serializer.Deserialize<AppSettings>(File.ReadAllText(Path.Combine(Folder, SettingsFileName))); }
+                try { current = Serializer.Deserialize<AppSettings>(File.ReadAllText(FilePath)); }
                 catch { }
                 current ??= new AppSettings();
             }
@@ -87,7 +89,7 @@ namespace KnxScanner
 
         public static void Save()
         {
-            try { File.WriteAllText(Path.Combine(Folder, SettingsFileName), Serializer.Serialize(GetCurrent())); }
+            try { File.WriteAllText(FilePath, Serializer.Serialize(GetCurrent())); }
             catch { }
         }
     }

@@ -18,9 +18,6 @@ namespace KnxScanner.Tests
             return Get<DataGridView>(form, "resView");
         }
 
-        static DataGridViewCell Cell(DataGridView grid, int row, string column) =>
-            grid.Rows[row].Cells.Cast<DataGridViewCell>().Single(c => c.OwningColumn.DataPropertyName == column);
-
         static string Tip(MainForm form, DataGridViewCell cell)
         {
             ConstructorInfo ctor = typeof(DataGridViewCellToolTipTextNeededEventArgs).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0];

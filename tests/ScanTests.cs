@@ -25,9 +25,6 @@ namespace KnxScanner.Tests
             return form;
         }
 
-        static string Cell(DataGridView grid, int row, string column) =>
-            grid.Rows[row].Cells.Cast<DataGridViewCell>().Single(c => c.OwningColumn.DataPropertyName == column).FormattedValue.ToString();
-
         [Fact]
         public void ManualScanListsTheDevices() => Run(settings =>
         {
@@ -39,10 +36,10 @@ namespace KnxScanner.Tests
             Pump(() => Get<ThemedButton>(form, "scanB").Enabled && grid.Rows.Count > 0);
 
             Assert.Equal(2, grid.Rows.Count);
-            int router = Enumerable.Range(0, 2).Single(r => Cell(grid, r, aow()) == "1.0.0");
-            Assert.Equal("Router Hall", Cell(grid, router, afd()));
-            Assert.Equal("127.0.0.2", Cell(grid, router, aox()));
-            Assert.Equal("00:24:6D:01:02:03", Cell(grid, router, afi()));
+            int router = Enumerable.Range(0, 2).Single(r => (string)Cell(grid, r, aow()).FormattedValue == "1.0.0");
+            Assert.Equal("Router Hall", Cell(grid, router, afd()).FormattedValue);
+            Assert.Equal("127.0.0.2", Cell(grid, router, aox()).FormattedValue);
+            Assert.Equal("00:24:6D:01:02:03", Cell(grid, router, afi()).FormattedValue);
             Assert.Equal(ahm(), Get<Label>(form, "statusLabel").Text);
             Assert.Contains(aih(), Get<RichTextBox>(form, "logBox").Text);
         });

@@ -147,6 +147,9 @@ namespace KnxScanner.Tests
             Pump(() => clock.ElapsedMilliseconds >= ms);
         }
 
+        public static DataGridViewCell Cell(DataGridView grid, int row, string column) =>
+            grid.Rows[row].Cells.Cast<DataGridViewCell>().Single(c => c.OwningColumn.DataPropertyName == column);
+
         public static T Get<T>(object target, string name) =>
             (T)target.GetType().GetField(name, Any).GetValue(target);
 
