@@ -10,6 +10,11 @@ namespace KnxScanner.Tests
 {
     public class LicensingTests
     {
+        /// <summary>
+        /// Starts each test in the first language, whatever window ran before it.
+        /// </summary>
+        public LicensingTests() => Localizer.Variant = SlotKind.Primary;
+
         [Fact]
         public void LicenseStorageSavesLoadsDeletesAndRejectsMalformedFiles()
         {
