@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using App.Licensing;
@@ -27,8 +28,14 @@ namespace KnxScanner.Tests
         /// </summary>
         static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
 
+        [DllImport("libX11")]
+        static extern IntPtr XOpenDisplay(IntPtr name);
+
         static Ui()
         {
+            // Xvfb now and then refuses the first connection for a moment and WinForms never
+            // retries it, so one connection is opened here, retried, and held for the whole run.
+            for (int i = 0; i < 50 && XOpenDisplay(IntPtr.Zero) == IntPtr.Zero; i++) Thread.Sleep(100);
             var thread = new Thread(() => { foreach (Action test in Work.GetConsumingEnumerable()) test(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -65,14 +72,14 @@ namespace KnxScanner.Tests
             {
                 Work.Add(() =>
                 {
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                    try { body(settings); }
-                    catch (Exception e) { error = e; }
-                    finally
+                    try
                     {
-                        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) { f.Close(); f.Dispose(); }
-                        done.Set();
+                        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                        try { body(settings); }
+                        finally { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) { f.Close(); f.Dispose(); } }
                     }
+                    catch (Exception e) { error = e; }
+                    finally { done.Set(); }
                 });
                 done.Wait();
             }
