@@ -991,8 +991,8 @@ namespace App.Licensing
 
         /// <summary>
         /// Starting stays inside this call for the whole loop, so the first click's task ends only
-        /// after cancellation. The manual scan, timeout and interval stay locked while the loop
-        /// runs, so it always uses the values from when it started.
+        /// after cancellation or a failed round. The manual scan, timeout and interval stay locked
+        /// while the loop runs, so it always uses the values from when it started.
         /// </summary>
         async Task ToggleAutoScan()
         {
@@ -1036,9 +1036,9 @@ namespace App.Licensing
         }
 
         /// <summary>
-        /// Cancellation during a scan or during the wait ends the loop quietly; other scan
-        /// exceptions are not caught here. Each round waits interval seconds after its scan
-        /// finishes, e.g. 10 s plus the scan time.
+        /// Cancellation during a scan or during the wait ends the loop quietly; another scan
+        /// exception stops the loop as the stop click does and is shown as in the manual scan.
+        /// Each round waits interval seconds after its scan finishes, e.g. 10 s plus the scan time.
         /// </summary>
         async Task AutoLoop(CancellationToken token)
         {
@@ -1051,6 +1051,12 @@ namespace App.Licensing
                 }
             }
             catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                if (autoRunning) await ToggleAutoScan();
+                SetStatus(Localizer.Translate(Strings.ahr()) + ex.Message, ThemePalettes.Current.Danger);
+                AppendLog(Localizer.Translate(Strings.ahr()) + ex.Message, ThemePalettes.Current.Danger);
+            }
         }
 
         async Task Scan()
