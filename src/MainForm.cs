@@ -16,7 +16,7 @@ namespace App.Licensing
 {
     public sealed class MainForm : Form
     {
-        readonly ThemedButton scanB;
+        readonly ThemedButton scanButton;
         readonly ThemedButton autoScan;
         bool autoRunning;
         readonly ThemedTab themeTab;
@@ -25,35 +25,35 @@ namespace App.Licensing
         readonly ThemedTab languageTab;
         readonly ThemedTab optionsTab;
         readonly ThemedTab updateTab;
-        readonly Label versio;
+        readonly Label versionLabel;
         readonly NumericUpDown timeout;
         readonly NumericUpDown interval;
         readonly Label lblNetwork;
         readonly ThemedComboBox network;
-        readonly ThemedButton refreshB;
-        bool iChanged;
+        readonly ThemedButton refreshButton;
+        bool networksRefreshing;
         const int TitleBarHeight = 40;
         readonly Panel titleBar;
         readonly PictureBox titleIcon;
         readonly Label titleLabel;
-        readonly CaptionButton wbMin;
-        readonly CaptionButton wbMax;
-        readonly CaptionButton wbCls;
+        readonly CaptionButton minimizeButton;
+        readonly CaptionButton maximizeButton;
+        readonly CaptionButton closeButton;
         readonly Panel toolbar;
         readonly Label lblTimeout;
-        readonly Label lblsec2;
+        readonly Label lblTimeoutUnit;
         readonly Label lblInterval;
-        readonly Label lblsec3;
+        readonly Label lblIntervalUnit;
         readonly Panel resContainer;
         readonly DataGridView resView;
-        readonly ContextMenuStrip cAS;
-        readonly ToolStripMenuItem miMarker;
+        readonly ContextMenuStrip cellMenu;
+        readonly ToolStripMenuItem miValue;
         readonly ToolStripMenuItem miRow;
         DataGridViewCell? activeCell;
         bool columnsLoading;
         readonly SplitContainer splitter;
-        readonly Panel bottomBorder;
-        readonly Panel ocont;
+        readonly Panel logPanel;
+        readonly Panel logContainer;
         readonly Label logHeader;
         readonly RichTextBox logBox;
         readonly Panel footer;
@@ -174,10 +174,10 @@ namespace App.Licensing
 
         readonly ToolTip tip = new ToolTip();
         readonly SortableBindingList<KnxDevice> devices = new SortableBindingList<KnxDevice>();
-        readonly Font bFont = new Font(Strings.zm(), 8f);
+        readonly Font chipFont = new Font(Strings.zm(), 8f);
         Color statusAccent = ThemePalettes.Current.TextMuted;          // Colors the small dot just to the left of the status text.
         HashSet<string> snap = new HashSet<string>();  // Previous scan's device keys, for the log highlights.
-        DataGridViewAutoSizeColumnsMode snmo = DataGridViewAutoSizeColumnsMode.AllCells;
+        DataGridViewAutoSizeColumnsMode savedAutoSizeMode = DataGridViewAutoSizeColumnsMode.AllCells;
 
         public MainForm()
         {
@@ -208,14 +208,14 @@ namespace App.Licensing
             optionsTab = new ThemedTab { Width = 118 }; optionsTab.Click += (_, __) => ShowOptions();
             updateTab = new ThemedTab { Width = 104 }; updateTab.Active = true; updateTab.Visible = false;
             updateTab.Click += (_, __) => ShowUpdateDialog(UpdateChecker.LatestUpdate);
-            wbMin = new CaptionButton(CaptionButton.ButtonKind.Min) { Size = new Size(46, TitleBarHeight) };
-            wbMin.Click += (_, __) => WindowState = FormWindowState.Minimized;
-            wbMax = new CaptionButton(CaptionButton.ButtonKind.Max) { Size = new Size(46, TitleBarHeight) };
-            wbMax.tu(() => WindowState == FormWindowState.Maximized);
-            wbMax.Click += (_, __) => toggleMax();
-            wbCls = new CaptionButton(CaptionButton.ButtonKind.Close) { Size = new Size(46, TitleBarHeight) };
-            wbCls.Click += (_, __) => Close();
-            titleBar.Controls.AddRange(new Control[] { titleIcon, titleLabel, updateTab, themeTab, languageTab, setupTab, aboutTab, optionsTab, wbMin, wbMax, wbCls });
+            minimizeButton = new CaptionButton(CaptionButton.ButtonKind.Min) { Size = new Size(46, TitleBarHeight) };
+            minimizeButton.Click += (_, __) => WindowState = FormWindowState.Minimized;
+            maximizeButton = new CaptionButton(CaptionButton.ButtonKind.Max) { Size = new Size(46, TitleBarHeight) };
+            maximizeButton.tu(() => WindowState == FormWindowState.Maximized);
+            maximizeButton.Click += (_, __) => toggleMax();
+            closeButton = new CaptionButton(CaptionButton.ButtonKind.Close) { Size = new Size(46, TitleBarHeight) };
+            closeButton.Click += (_, __) => Close();
+            titleBar.Controls.AddRange(new Control[] { titleIcon, titleLabel, updateTab, themeTab, languageTab, setupTab, aboutTab, optionsTab, minimizeButton, maximizeButton, closeButton });
             titleBar.Resize += (_, __) => barLayout();
             foreach (var c in new Control[] { titleBar, titleIcon, titleLabel }) c.MouseDown += WinLClick;
 
@@ -224,35 +224,35 @@ namespace App.Licensing
             toolbar.Paint += (_, e) => {
                 using (var p = new Pen(ThemePalettes.Current.Border))
                     e.Graphics.DrawLine(p, 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1); };
-            scanB = new ThemedButton { Text = Strings.aee(), Location = new Point(24, 13), Size = new Size(120, 38) };
-            scanB.Click += async (_, __) => await Scan();
+            scanButton = new ThemedButton { Text = Strings.aee(), Location = new Point(24, 13), Size = new Size(120, 38) };
+            scanButton.Click += async (_, __) => await Scan();
             lblTimeout = Lab(Strings.aeh(), 160, 24); timeout = Num(222, 15, 52, 1, 9, 4);
-            lblsec2 = Lab(Strings.aor(), 278, 24);
+            lblTimeoutUnit = Lab(Strings.aor(), 278, 24);
             autoScan = new ThemedButton { Text = Strings.aej(), Location = new Point(312, 13), Size = new Size(176, 38) };
             autoScan.Outlined = true; autoScan.Click += async (_, __) => await ToggleAutoScan();
             lblInterval = Lab(Strings.aem(), 508, 24); interval = Num(572, 15, 58, 10, 600, 10);
-            lblsec3 = Lab(Strings.aor(), 636, 24);
+            lblIntervalUnit = Lab(Strings.aor(), 636, 24);
             lblNetwork = Lab(Strings.aes(), 676, 24);
             network = new ThemedComboBox { Location = new Point(740, 15), Width = 290 };
             network.SelectedIndexChanged += NetChanged;
             network.DropDown += (_, __) => RefreshNetworks();
-            refreshB = new ThemedButton { Text = Strings.aos() };
-            refreshB.Outlined = true;
-            refreshB.Size = new Size(38, 30);
-            refreshB.Location = new Point(1038, 15);
-            refreshB.Font = new Font(Strings.aot(), 13f);
-            refreshB.Click += (_, __) => RefreshNetworks();
+            refreshButton = new ThemedButton { Text = Strings.aos() };
+            refreshButton.Outlined = true;
+            refreshButton.Size = new Size(38, 30);
+            refreshButton.Location = new Point(1038, 15);
+            refreshButton.Font = new Font(Strings.aot(), 13f);
+            refreshButton.Click += (_, __) => RefreshNetworks();
             toolbar.Controls.AddRange(new Control[]
             {
-                scanB, lblTimeout, timeout, lblsec2, autoScan, lblInterval, interval, lblsec3, lblNetwork, network, refreshB
+                scanButton, lblTimeout, timeout, lblTimeoutUnit, autoScan, lblInterval, interval, lblIntervalUnit, lblNetwork, network, refreshButton
             });
 
             AlignVertically(timeout, lblTimeout);
             AlignVertically(interval, lblInterval);
             AlignVertically(network, lblNetwork);
-            refreshB.Top = network.Top + (network.Height - refreshB.Height) / 2;
-            refreshB.Left = network.Right + 8;
-            tip.SetToolTip(refreshB, Localizer.Translate(Strings.aew()));
+            refreshButton.Top = network.Top + (network.Height - refreshButton.Height) / 2;
+            refreshButton.Left = network.Right + 8;
+            tip.SetToolTip(refreshButton, Localizer.Translate(Strings.aew()));
             RefreshNetworks();
 
             // Results grid
@@ -261,11 +261,11 @@ namespace App.Licensing
             RestoreColumnOrder();
             resContainer = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 12, 16, 8) };
             resContainer.Controls.Add(resView);
-            miMarker = new ToolStripMenuItem(Localizer.Translate(Strings.agq()), null, (_, __) => CopyValue());
+            miValue = new ToolStripMenuItem(Localizer.Translate(Strings.agq()), null, (_, __) => CopyValue());
             miRow = new ToolStripMenuItem(Localizer.Translate(Strings.agt()), null, (_, __) => CopyRow());
-            cAS = new ContextMenuStrip { ShowImageMargin = false };
-            cAS.Items.AddRange(new ToolStripItem[] { miMarker, miRow });
-            cAS.Renderer = new ToolStripProfessionalRenderer(new DarkColorTable());
+            cellMenu = new ContextMenuStrip { ShowImageMargin = false };
+            cellMenu.Items.AddRange(new ToolStripItem[] { miValue, miRow });
+            cellMenu.Renderer = new ToolStripProfessionalRenderer(new DarkColorTable());
 
             // Activity header + colored log box
             logHeader = new Label
@@ -279,16 +279,16 @@ namespace App.Licensing
                 Dock = DockStyle.Fill, ReadOnly = true, Font = new Font(Strings.abe(), 9f),
                 BorderStyle = BorderStyle.None
             };
-            ocont = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8) };
-            ocont.Controls.Add(logBox);
-            bottomBorder = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 0, 16, 12) };
-            bottomBorder.Controls.Add(ocont); bottomBorder.Controls.Add(logHeader);
+            logContainer = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8) };
+            logContainer.Controls.Add(logBox);
+            logPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 0, 16, 12) };
+            logPanel.Controls.Add(logContainer); logPanel.Controls.Add(logHeader);
             splitter = new SplitContainer
             {
                 Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterWidth = 4,
             };
             splitter.Panel1.Controls.Add(resContainer);
-            splitter.Panel2.Controls.Add(bottomBorder);
+            splitter.Panel2.Controls.Add(logPanel);
             splitter.Panel2MinSize = 120;
             splitter.HandleCreated += (_, __) =>
             {
@@ -299,8 +299,8 @@ namespace App.Licensing
             footer = new Panel { Dock = DockStyle.Bottom, Height = 32 };
             footer.Paint += Ft_Paint;
             statusLabel = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(32, 0, 0, 0), Text = Strings.agx() };
-            versio = new Label { AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Text = VersionString() + Strings.aov(), Font = new Font(Strings.zk(), 8.5f), BackColor = Color.Transparent };
-            footer.Controls.Add(versio); footer.Controls.Add(statusLabel); footer.Resize += (_, __) => VersionLayout();
+            versionLabel = new Label { AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Text = VersionString() + Strings.aov(), Font = new Font(Strings.zk(), 8.5f), BackColor = Color.Transparent };
+            footer.Controls.Add(versionLabel); footer.Controls.Add(statusLabel); footer.Resize += (_, __) => VersionLayout();
 
             Controls.Add(splitter); Controls.Add(footer); Controls.Add(toolbar); Controls.Add(titleBar);
             ApplyTexts();
@@ -352,14 +352,14 @@ namespace App.Licensing
             languageTab.Text = Localizer.Translate(Strings.aea());
             optionsTab.Text = Localizer.Translate(Strings.ajb());
             themeTab.Text = ThemePalettes.Current.IsDark ? Localizer.Translate(Strings.adu()) : Localizer.Translate(Strings.adr());
-            scanB.Text = Localizer.Translate(Strings.aed());
+            scanButton.Text = Localizer.Translate(Strings.aed());
             lblTimeout.Text = Localizer.Translate(Strings.aeg());
             autoScan.Text = Localizer.Translate(Strings.aei());
             lblInterval.Text = Localizer.Translate(Strings.ael());
             lblNetwork.Text = Localizer.Translate(Strings.aer());
-            tip.SetToolTip(refreshB, Localizer.Translate(Strings.aew()));
+            tip.SetToolTip(refreshButton, Localizer.Translate(Strings.aew()));
             logHeader.Text = Strings.zo() + Localizer.Translate(Strings.aeo());
-            miMarker.Text = Localizer.Translate(Strings.agq());
+            miValue.Text = Localizer.Translate(Strings.agq());
             miRow.Text = Localizer.Translate(Strings.agt());
             foreach (DataGridViewColumn c in resView.Columns)
             {
@@ -418,7 +418,7 @@ namespace App.Licensing
             if (IsHandleCreated) SendMessage(Handle, WM_SETREDRAW, false, 0);
             SuspendLayout();
             resView.SuspendLayout();
-            snmo = resView.AutoSizeColumnsMode;
+            savedAutoSizeMode = resView.AutoSizeColumnsMode;
             resView.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         }
 
@@ -429,7 +429,7 @@ namespace App.Licensing
         /// </summary>
         void EndBulkUpdate()
         {
-            resView.AutoSizeColumnsMode = snmo;
+            resView.AutoSizeColumnsMode = savedAutoSizeMode;
             resView.ResumeLayout();
             ResumeLayout(true);
             if (IsHandleCreated)
@@ -452,9 +452,9 @@ namespace App.Licensing
             themeTab.Text = t.IsDark ? Localizer.Translate(Strings.adu()) : Localizer.Translate(Strings.adr());
             toolbar.BackColor = t.Background;
             lblTimeout.ForeColor = t.TextMuted;
-            lblsec2.ForeColor = t.TextMuted;
+            lblTimeoutUnit.ForeColor = t.TextMuted;
             lblInterval.ForeColor = t.TextMuted;
-            lblsec3.ForeColor = t.TextMuted;
+            lblIntervalUnit.ForeColor = t.TextMuted;
             lblNetwork.ForeColor = t.TextMuted;
             foreach (NumericUpDown n in new NumericUpDown[] { timeout, interval })
             {
@@ -462,35 +462,35 @@ namespace App.Licensing
                 n.ForeColor = t.Text;
             }
             network.ApplyTheme();
-            refreshB.Invalidate();
-            cAS.BackColor = t.Surface;
-            cAS.ForeColor = t.Text;
-            foreach (ToolStripItem item in cAS.Items) item.ForeColor = t.Text;
+            refreshButton.Invalidate();
+            cellMenu.BackColor = t.Surface;
+            cellMenu.ForeColor = t.Text;
+            foreach (ToolStripItem item in cellMenu.Items) item.ForeColor = t.Text;
             resContainer.BackColor = t.Background;
             splitter.BackColor = t.Background;
             splitter.Panel1.BackColor = t.Background;
             splitter.Panel2.BackColor = t.Background;
-            bottomBorder.BackColor = t.Background;
+            logPanel.BackColor = t.Background;
             logHeader.BackColor = t.Background;
             logHeader.ForeColor = t.TextMuted;
-            ocont.BackColor = t.Surface;
+            logContainer.BackColor = t.Surface;
             logBox.BackColor = t.Surface;
             logBox.ForeColor = t.Text;
             footer.BackColor = t.Surface;
             statusLabel.ForeColor = t.TextMuted;
-            versio.ForeColor = t.TextMuted;
+            versionLabel.ForeColor = t.TextMuted;
             statusAccent = t.TextMuted;
             colorize();
-            scanB.Invalidate();
+            scanButton.Invalidate();
             themeTab.Redraw();
             aboutTab.Redraw();
             setupTab.Redraw();
             languageTab.Redraw();
             optionsTab.Redraw();
             updateTab.Redraw();
-            wbMin.RequestRedraw();
-            wbMax.RequestRedraw();
-            wbCls.RequestRedraw();
+            minimizeButton.RequestRedraw();
+            maximizeButton.RequestRedraw();
+            closeButton.RequestRedraw();
             StyleAutoButton();
             barLayout();
             VersionLayout();
@@ -532,11 +532,11 @@ namespace App.Licensing
             int hh = titleBar.ClientSize.Height;
             titleIcon.Location = new Point(12, (hh - titleIcon.Height) / 2);
             titleLabel.Location = new Point(titleIcon.Right + 8, (hh - titleLabel.PreferredHeight) / 2);
-            foreach (CaptionButton w in new CaptionButton[] { wbCls, wbMax, wbMin }) { w.Height = hh; }
-            wbCls.Location = new Point(titleBar.ClientSize.Width - wbCls.Width, 0);
-            wbMax.Location = new Point(wbCls.Left - wbMax.Width, 0);
-            wbMin.Location = new Point(wbMax.Left - wbMin.Width, 0);
-            int y = (hh - themeTab.Height) / 2, x = wbMin.Left - 8;
+            foreach (CaptionButton w in new CaptionButton[] { closeButton, maximizeButton, minimizeButton }) { w.Height = hh; }
+            closeButton.Location = new Point(titleBar.ClientSize.Width - closeButton.Width, 0);
+            maximizeButton.Location = new Point(closeButton.Left - maximizeButton.Width, 0);
+            minimizeButton.Location = new Point(maximizeButton.Left - minimizeButton.Width, 0);
+            int y = (hh - themeTab.Height) / 2, x = minimizeButton.Left - 8;
             // Tabs are laid out right to left from the minimize button; hidden tabs take no space,
             // so showing the update tab shifts nothing to its right.
             foreach (ThemedTab w in new ThemedTab[] { optionsTab, aboutTab, setupTab, languageTab, themeTab, updateTab })
@@ -545,8 +545,8 @@ namespace App.Licensing
 
         void VersionLayout()
         {
-            versio.Location = new Point(footer.ClientSize.Width - versio.PreferredWidth - 14,
-                (footer.Height - versio.PreferredHeight) / 2);
+            versionLabel.Location = new Point(footer.ClientSize.Width - versionLabel.PreferredWidth - 14,
+                (footer.Height - versionLabel.PreferredHeight) / 2);
         }
 
         static string VersionString()
@@ -756,12 +756,12 @@ namespace App.Licensing
                 Color accent = r.Contains(Strings.acd()) ? ThemePalettes.Current.AccentPressed :
                                r.Contains(Strings.acf()) ? ThemePalettes.Current.Info : ThemePalettes.Current.Subtle;
                 string txt = Localizer.TranslateMatched(r);
-                Size sz = TextRenderer.MeasureText(g, txt, bFont);
+                Size sz = TextRenderer.MeasureText(g, txt, chipFont);
                 Rectangle pr = new Rectangle(x, cy - 11, sz.Width + 18, 22);
                 using (var path = RoundedPathFactory.RoundedRectanglePath(pr, 11))
                 using (var tint = new SolidBrush(Color.FromArgb(ThemePalettes.Current.IsDark ? 42 : 28, accent)))
                     g.FillPath(tint, path);
-                TextRenderer.DrawText(g, txt, bFont, pr, accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, txt, chipFont, pr, accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 x += pr.Width + 6;
             }
             e.Handled = true;
@@ -771,7 +771,7 @@ namespace App.Licensing
         {
             Color color = ThemePalettes.Current.Link;
             string text = Localizer.Translate(Strings.agd());
-            Size size = TextRenderer.MeasureText(g, text, bFont);
+            Size size = TextRenderer.MeasureText(g, text, chipFont);
             // Chip width is 28 px for the left padding and shield plus the text width plus 10 px
             // on the right; e.g. 40 px of text gives a 78 px chip.
             int width = 28 + size.Width + 10;
@@ -785,7 +785,7 @@ namespace App.Licensing
             int sy = cy - 7;
             DrawShield(g, new Rectangle(sx, sy, 13, 15), color);
             Rectangle textRect = new Rectangle(sx + 13 + 5, chip.Y, size.Width + 4, chip.Height);
-            TextRenderer.DrawText(g, text, bFont, textRect, color, TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, text, chipFont, textRect, color, TextFormatFlags.VerticalCenter);
         }
 
         // Shield outline with a check mark.
@@ -866,7 +866,7 @@ namespace App.Licensing
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
             activeCell = resView.Rows[e.RowIndex].Cells[e.ColumnIndex];
-            e.ContextMenuStrip = cAS;
+            e.ContextMenuStrip = cellMenu;
         }
 
         void CopyValue()
@@ -920,12 +920,12 @@ namespace App.Licensing
         /// <summary>
         /// The first entry always has a null key and stands for all interfaces; the previous
         /// selection, or the saved one, is reselected by key and falls back to that first entry.
-        /// iChanged keeps the rebuild from saving the selection.
+        /// networksRefreshing keeps the rebuild from saving the selection.
         /// </summary>
         void RefreshNetworks()
         {
             string? sel = (network.SelectedItem as InterfaceItem)?.InterfaceKey ?? SettingsStore.GetCurrent().Title;
-            iChanged = true; network.BeginUpdate();
+            networksRefreshing = true; network.BeginUpdate();
             try
             {
                 network.Items.Clear();
@@ -937,12 +937,12 @@ namespace App.Licensing
                     if (((InterfaceItem)network.Items[i]).InterfaceKey == sel) { idx = i; break; }
                 network.SelectedIndex = idx;
             }
-            finally { network.EndUpdate(); iChanged = false; }
+            finally { network.EndUpdate(); networksRefreshing = false; }
         }
 
         void NetChanged(object? _, EventArgs __)
         {
-            if (iChanged) return;
+            if (networksRefreshing) return;
             SettingsStore.GetCurrent().Title = (network.SelectedItem as InterfaceItem)?.InterfaceKey;
             SettingsStore.Save();
         }
@@ -1000,7 +1000,7 @@ namespace App.Licensing
             {
                 autoRunning = true;
                 StyleAutoButton();
-                scanB.Enabled = false;
+                scanButton.Enabled = false;
                 timeout.Enabled = false;
                 interval.Enabled = false;
                 autoCts = new CancellationTokenSource();
@@ -1011,7 +1011,7 @@ namespace App.Licensing
             autoRunning = false;
             StyleAutoButton();
             autoCts?.Cancel();
-            scanB.Enabled = true;
+            scanButton.Enabled = true;
             timeout.Enabled = true;
             interval.Enabled = true;
             AppendLog(Localizer.Translate(Strings.ahx()), ThemePalettes.Current.Warning);
@@ -1061,7 +1061,7 @@ namespace App.Licensing
 
         async Task Scan()
         {
-            scanB.Enabled = false;
+            scanButton.Enabled = false;
             SetStatus(Localizer.Translate(Strings.agz()), ThemePalettes.Current.Accent);
             try
             {
@@ -1093,7 +1093,7 @@ namespace App.Licensing
                 // The auto-scan keeps the manual button disabled; it is turned back on only when
                 // no loop is running.
                 if (!autoRunning)
-                    scanB.Enabled = true;
+                    scanButton.Enabled = true;
             }
         }
 

@@ -114,7 +114,7 @@ namespace KnxScanner.Tests
             DataGridView grid = Grid(form, new KnxDevice { IndividualAddress = "1.1.7", Name = "Dimmer", IP = "127.0.0.9", ResponseMs = 5 });
             Call(form, "ResCell_ContextMenu", null, new DataGridViewCellContextMenuStripNeededEventArgs(Cell(grid, 0, afd()).ColumnIndex, 0));
 
-            Get<ToolStripMenuItem>(form, "miMarker").PerformClick();
+            Get<ToolStripMenuItem>(form, "miValue").PerformClick();
             Assert.Equal("Dimmer", Clipboard.GetText());
             Get<ToolStripMenuItem>(form, "miRow").PerformClick();
             Assert.StartsWith("1.1.7" + apg() + "Dimmer" + apg() + "127.0.0.9", Clipboard.GetText());

@@ -21,7 +21,7 @@ namespace KnxScanner.Tests
             Assert.Same(ThemePalettes.DarkPalette, ThemePalettes.Current);
             Assert.Equal(ThemePalettes.DarkPalette.Background, form.BackColor);
             Assert.Equal(SlotKind.Secondary, Localizer.Variant);
-            Assert.Equal(a.Strings.aef(), Get<ThemedButton>(form, "scanB").Text);
+            Assert.Equal(a.Strings.aef(), Get<ThemedButton>(form, "scanButton").Text);
         });
 
         [Fact]
@@ -41,11 +41,11 @@ namespace KnxScanner.Tests
         public void LanguageToggleSwitchesTextsAndIsKept() => Run(settings =>
         {
             MainForm form = Shown();
-            Assert.Equal(a.Strings.aee(), Get<ThemedButton>(form, "scanB").Text);
+            Assert.Equal(a.Strings.aee(), Get<ThemedButton>(form, "scanButton").Text);
 
             Click(Get<ThemedTab>(form, "languageTab"));
 
-            Assert.Equal(a.Strings.aef(), Get<ThemedButton>(form, "scanB").Text);
+            Assert.Equal(a.Strings.aef(), Get<ThemedButton>(form, "scanButton").Text);
             Assert.Equal(a.Strings.aev(), Get<ThemedComboBox>(form, "network").Items[0].ToString());
             Assert.Equal(SlotKind.Secondary, Reload().State);
         });
@@ -74,17 +74,17 @@ namespace KnxScanner.Tests
         {
             var form = new MainForm();
 
-            Click(Get<Control>(form, "wbMax"));
+            Click(Get<Control>(form, "maximizeButton"));
             Assert.Equal(FormWindowState.Maximized, form.WindowState);
-            Click(Get<Control>(form, "wbMax"));
+            Click(Get<Control>(form, "maximizeButton"));
             Assert.Equal(FormWindowState.Normal, form.WindowState);
-            Click(Get<Control>(form, "wbMin"));
+            Click(Get<Control>(form, "minimizeButton"));
             Assert.Equal(FormWindowState.Minimized, form.WindowState);
 
             form.WindowState = FormWindowState.Normal;
             form.Show();
             Pump(() => form.Visible);
-            Click(Get<Control>(form, "wbCls"));
+            Click(Get<Control>(form, "closeButton"));
             Pump(() => form.IsDisposed);
         });
     }

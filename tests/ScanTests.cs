@@ -32,8 +32,8 @@ namespace KnxScanner.Tests
             MainForm form = ShownWithShortTimeout();
             DataGridView grid = Get<DataGridView>(form, "resView");
 
-            Click(Get<ThemedButton>(form, "scanB"));
-            Pump(() => Get<ThemedButton>(form, "scanB").Enabled && grid.Rows.Count > 0);
+            Click(Get<ThemedButton>(form, "scanButton"));
+            Pump(() => Get<ThemedButton>(form, "scanButton").Enabled && grid.Rows.Count > 0);
 
             Assert.Equal(2, grid.Rows.Count);
             int router = Enumerable.Range(0, 2).Single(r => (string)Cell(grid, r, aow()).FormattedValue == "1.0.0");
@@ -50,8 +50,8 @@ namespace KnxScanner.Tests
             devices.Answer();
             MainForm form = ShownWithShortTimeout();
 
-            Click(Get<ThemedButton>(form, "scanB"));
-            Pump(() => Get<ThemedButton>(form, "scanB").Enabled);
+            Click(Get<ThemedButton>(form, "scanButton"));
+            Pump(() => Get<ThemedButton>(form, "scanButton").Enabled);
 
             Assert.Equal(0, Get<DataGridView>(form, "resView").Rows.Count);
             Assert.Equal(ahg(), Get<Label>(form, "statusLabel").Text);
@@ -68,7 +68,7 @@ namespace KnxScanner.Tests
 
             Click(Get<ThemedButton>(form, "autoScan"));
             Pump(() => Changes() == 2);
-            Assert.False(Get<ThemedButton>(form, "scanB").Enabled);
+            Assert.False(Get<ThemedButton>(form, "scanButton").Enabled);
             devices.Answer(Router, Sensor);
             Pump(() => Changes() == 4, 30000);
 
@@ -84,7 +84,7 @@ namespace KnxScanner.Tests
                 Get<System.Collections.Generic.HashSet<string>>(form, "snap").OrderBy(s => s));
 
             Click(Get<ThemedButton>(form, "autoScan"));
-            Assert.True(Get<ThemedButton>(form, "scanB").Enabled);
+            Assert.True(Get<ThemedButton>(form, "scanButton").Enabled);
             Assert.True(Get<NumericUpDown>(form, "timeout").Enabled && Get<NumericUpDown>(form, "interval").Enabled);
             Assert.Contains(ahy(), log.Text);
         });
@@ -101,7 +101,7 @@ namespace KnxScanner.Tests
             Assert.Equal(aeu(), network.Items[0].ToString());
             Assert.Equal(0, network.SelectedIndex);
             network.SelectedIndex = Enumerable.Range(0, network.Items.Count).Single(i => Key(network.Items[i]) == "lo");
-            Click(Get<ThemedButton>(first, "refreshB"));
+            Click(Get<ThemedButton>(first, "refreshButton"));
 
             Assert.Equal("lo", Key(network.SelectedItem));
             Assert.Equal("lo", Reload().Title);
