@@ -20,7 +20,7 @@ namespace App.Licensing
         /// <summary>
         /// The restore glyph is drawn instead of the maximise glyph while this returns true.
         /// </summary>
-        public void tu(Func<bool> isMaximized) => this.isMaximized = isMaximized;
+        public void TrackMaximized(Func<bool> isMaximized) => this.isMaximized = isMaximized;
 
         public void RequestRedraw() => Invalidate();
 

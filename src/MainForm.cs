@@ -165,10 +165,10 @@ namespace App.Licensing
         /// Double-click toggles maximize like a native caption; a single left press starts a window
         /// drag.
         /// </summary>
-        void WinLClick(object? s, MouseEventArgs e)
+        void TitleBar_MouseDown(object? s, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Left) return;
-            if (e.Clicks == 2) toggleMax();
+            if (e.Clicks == 2) ToggleMaximize();
             else TitleDrag();
         }
 
@@ -211,13 +211,13 @@ namespace App.Licensing
             minimizeButton = new CaptionButton(CaptionButton.ButtonKind.Min) { Size = new Size(46, TitleBarHeight) };
             minimizeButton.Click += (_, __) => WindowState = FormWindowState.Minimized;
             maximizeButton = new CaptionButton(CaptionButton.ButtonKind.Max) { Size = new Size(46, TitleBarHeight) };
-            maximizeButton.tu(() => WindowState == FormWindowState.Maximized);
-            maximizeButton.Click += (_, __) => toggleMax();
+            maximizeButton.TrackMaximized(() => WindowState == FormWindowState.Maximized);
+            maximizeButton.Click += (_, __) => ToggleMaximize();
             closeButton = new CaptionButton(CaptionButton.ButtonKind.Close) { Size = new Size(46, TitleBarHeight) };
             closeButton.Click += (_, __) => Close();
             titleBar.Controls.AddRange(new Control[] { titleIcon, titleLabel, updateTab, themeTab, languageTab, setupTab, aboutTab, optionsTab, minimizeButton, maximizeButton, closeButton });
-            titleBar.Resize += (_, __) => barLayout();
-            foreach (var c in new Control[] { titleBar, titleIcon, titleLabel }) c.MouseDown += WinLClick;
+            titleBar.Resize += (_, __) => TitleBarLayout();
+            foreach (var c in new Control[] { titleBar, titleIcon, titleLabel }) c.MouseDown += TitleBar_MouseDown;
 
             // Toolbar
             toolbar = new Panel { Dock = DockStyle.Top, Height = 64 };
@@ -256,7 +256,7 @@ namespace App.Licensing
             RefreshNetworks();
 
             // Results grid
-            resView = resGrid();
+            resView = CreateResultsGrid();
             resView.DataSource = devices;
             RestoreColumnOrder();
             resContainer = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 12, 16, 8) };
@@ -297,7 +297,7 @@ namespace App.Licensing
 
             // Bottom status strip
             footer = new Panel { Dock = DockStyle.Bottom, Height = 32 };
-            footer.Paint += Ft_Paint;
+            footer.Paint += Footer_Paint;
             statusLabel = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(32, 0, 0, 0), Text = Strings.agx() };
             versionLabel = new Label { AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Text = VersionString() + Strings.aov(), Font = new Font(Strings.zk(), 8.5f), BackColor = Color.Transparent };
             footer.Controls.Add(versionLabel); footer.Controls.Add(statusLabel); footer.Resize += (_, __) => VersionLayout();
@@ -390,7 +390,7 @@ namespace App.Licensing
             // status update.
             if (statusLabel.Text == Strings.agx() || statusLabel.Text == Strings.agy())
                 statusLabel.Text = Localizer.Translate(Strings.agw());
-            barLayout();
+            TitleBarLayout();
         }
 
         void ToggleTheme()
@@ -480,7 +480,7 @@ namespace App.Licensing
             statusLabel.ForeColor = t.TextMuted;
             versionLabel.ForeColor = t.TextMuted;
             statusAccent = t.TextMuted;
-            colorize();
+            ColorizeGrid();
             scanButton.Invalidate();
             themeTab.Redraw();
             aboutTab.Redraw();
@@ -492,7 +492,7 @@ namespace App.Licensing
             maximizeButton.RequestRedraw();
             closeButton.RequestRedraw();
             StyleAutoButton();
-            barLayout();
+            TitleBarLayout();
             VersionLayout();
             ApplyNativeTheme(t.IsDark);
         }
@@ -523,11 +523,11 @@ namespace App.Licensing
             }
         }
 
-        void toggleMax() =>
+        void ToggleMaximize() =>
             WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
 
         // layout for the custom title bar
-        void barLayout()
+        void TitleBarLayout()
         {
             int hh = titleBar.ClientSize.Height;
             titleIcon.Location = new Point(12, (hh - titleIcon.Height) / 2);
@@ -557,7 +557,7 @@ namespace App.Licensing
 
         protected override void OnShown(EventArgs e)
         {
-            base.OnShown(e); barLayout(); VersionLayout();
+            base.OnShown(e); TitleBarLayout(); VersionLayout();
             ApplyNativeTheme(ThemePalettes.Current.IsDark);
             CheckForUpdates();
             ShowWelcome();
@@ -578,7 +578,7 @@ namespace App.Licensing
             }));
         }
 
-        void colorize()
+        void ColorizeGrid()
         {
             ThemePalette t = ThemePalettes.Current;
             resView.BackgroundColor = t.Surface;
@@ -621,7 +621,7 @@ namespace App.Licensing
                 BorderStyle = BorderStyle.FixedSingle, Font = new Font(Strings.zk(), 10f), TextAlign = HorizontalAlignment.Center
             };
 
-        DataGridView resGrid()
+        DataGridView CreateResultsGrid()
         {
             var g = new DataGridView
             {
@@ -675,7 +675,7 @@ namespace App.Licensing
             g.CellPainting += ResCell_Paint;
             g.CellFormatting += ResCell_Format;
             g.CellToolTipTextNeeded += ResCell_Tip;
-            g.CellMouseDown += ResCell_MDn;
+            g.CellMouseDown += ResCell_MouseDown;
             g.CellContextMenuStripNeeded += ResCell_ContextMenu;
             g.ColumnDisplayIndexChanged += (_, __) => SaveColumnOrder();
             return g;
@@ -856,7 +856,7 @@ namespace App.Licensing
         /// Right-click moves the current cell first, so the context menu and the copy actions work
         /// on the row the user clicked.
         /// </summary>
-        void ResCell_MDn(object? _, DataGridViewCellMouseEventArgs e)
+        void ResCell_MouseDown(object? _, DataGridViewCellMouseEventArgs e)
         {
             if (e.Button == MouseButtons.Right && e.RowIndex >= 0 && e.ColumnIndex >= 0)
                 resView.CurrentCell = resView.Rows[e.RowIndex].Cells[e.ColumnIndex];
@@ -874,7 +874,7 @@ namespace App.Licensing
             // Prefers the formatted text so the copy matches what the grid shows; falls back to
             // the raw value.
             string txt = activeCell?.FormattedValue?.ToString() ?? activeCell?.Value?.ToString() ?? Strings.abc();
-            stV(txt);
+            SetClipboardText(txt);
         }
 
         void CopyRow()
@@ -885,14 +885,14 @@ namespace App.Licensing
             // Copies visible columns in collection order, not display order.
             foreach (DataGridViewColumn c in resView.Columns)
                 if (c.Visible) vals.Add(row.Cells[c.Index].FormattedValue?.ToString() ?? Strings.abc());
-            stV(string.Join(Strings.apg(), vals));
+            SetClipboardText(string.Join(Strings.apg(), vals));
         }
 
         /// <summary>
         /// Clipboard access can fail when another process holds it; the copy is then dropped
         /// quietly. Empty text is never set.
         /// </summary>
-        static void stV(string txt)
+        static void SetClipboardText(string txt)
         {
             try { if (!string.IsNullOrEmpty(txt)) Clipboard.SetText(txt); } catch { }
         }
@@ -979,7 +979,7 @@ namespace App.Licensing
         {
             updateTab.Text = Strings.aph() + Localizer.Translate(Strings.ake());
             updateTab.Visible = true;
-            barLayout();
+            TitleBarLayout();
             AppendLog(Localizer.Translate(Strings.aki(), new object[] { info.Version }), ThemePalettes.Current.Accent);
         }
 
@@ -1217,7 +1217,7 @@ namespace App.Licensing
         /// Draws the 8 px status dot, vertically centred, left of the status text; its color
         /// follows the last SetStatus call.
         /// </summary>
-        void Ft_Paint(object? sender, PaintEventArgs e)
+        void Footer_Paint(object? sender, PaintEventArgs e)
         {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (var brush = new SolidBrush(statusAccent))
