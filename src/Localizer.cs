@@ -12,9 +12,9 @@ namespace App.Licensing
     internal static class Localizer
     {
         /// <summary>
-        /// Gets the current language variant (0 selects the first text of each entry).
+        /// Gets the current language variant (Primary selects the first text of each entry).
         /// </summary>
-        public static SlotKind Variant = 0;
+        public static SlotKind Variant = SlotKind.Primary;
 
         /// <summary>
         /// Keys are filled through the indexer, so a key listed twice keeps the last pair and no
@@ -157,7 +157,7 @@ namespace App.Licensing
             // Only an exact, case-sensitive key match counts. A null key throws
             // ArgumentNullException from TryGetValue rather than falling through.
             if (Translations.TryGetValue(key, out var texts))
-                return Variant == 0 ? texts.Item1 : texts.Item2;
+                return Variant == SlotKind.Primary ? texts.Item1 : texts.Item2;
             // An unknown key is shown as is, so a missing entry appears in the interface as its
             // key instead of failing.
             return key;
