@@ -127,10 +127,10 @@ namespace App.Licensing
                         // side; without this the title bar and edges would be clipped off-screen.
                         if (IsZoomed(Handle))
                         {
-                            var pad = GetSystemMetrics(SM_CXFRAME) + GetSystemMetrics(SM_CXPADDEDBORDER);
-                            var padd = GetSystemMetrics(SM_CYFRAME) + GetSystemMetrics(SM_CXPADDEDBORDER);
+                            var frameX = GetSystemMetrics(SM_CXFRAME) + GetSystemMetrics(SM_CXPADDEDBORDER);
+                            var frameY = GetSystemMetrics(SM_CYFRAME) + GetSystemMetrics(SM_CXPADDEDBORDER);
                             var np = (WindowRect)Marshal.PtrToStructure(m.LParam, typeof(WindowRect));
-                            np.Left += pad; np.Top += padd; np.Right -= pad; np.Bottom -= padd;
+                            np.Left += frameX; np.Top += frameY; np.Right -= frameX; np.Bottom -= frameY;
                             Marshal.StructureToPtr(np, m.LParam, false);
                             m.Result = IntPtr.Zero;
                             return;
@@ -140,9 +140,9 @@ namespace App.Licensing
                         // resizable, then puts back the original top edge so the client area
                         // reaches up over the native caption and the custom title bar paints there
                         // instead.
-                        int ot = p.Top; base.WndProc(ref m);
+                        int originalTop = p.Top; base.WndProc(ref m);
                         var after = (WindowRect)Marshal.PtrToStructure(m.LParam, typeof(WindowRect));
-                        after.Top = ot; Marshal.StructureToPtr(after, m.LParam, false);
+                        after.Top = originalTop; Marshal.StructureToPtr(after, m.LParam, false);
                         return;
                     }
                     break;
@@ -529,14 +529,14 @@ namespace App.Licensing
         // layout for the custom title bar
         void TitleBarLayout()
         {
-            int hh = titleBar.ClientSize.Height;
-            titleIcon.Location = new Point(12, (hh - titleIcon.Height) / 2);
-            titleLabel.Location = new Point(titleIcon.Right + 8, (hh - titleLabel.PreferredHeight) / 2);
-            foreach (CaptionButton w in new CaptionButton[] { closeButton, maximizeButton, minimizeButton }) { w.Height = hh; }
+            int height = titleBar.ClientSize.Height;
+            titleIcon.Location = new Point(12, (height - titleIcon.Height) / 2);
+            titleLabel.Location = new Point(titleIcon.Right + 8, (height - titleLabel.PreferredHeight) / 2);
+            foreach (CaptionButton w in new CaptionButton[] { closeButton, maximizeButton, minimizeButton }) { w.Height = height; }
             closeButton.Location = new Point(titleBar.ClientSize.Width - closeButton.Width, 0);
             maximizeButton.Location = new Point(closeButton.Left - maximizeButton.Width, 0);
             minimizeButton.Location = new Point(maximizeButton.Left - minimizeButton.Width, 0);
-            int y = (hh - themeTab.Height) / 2, x = minimizeButton.Left - 8;
+            int y = (height - themeTab.Height) / 2, x = minimizeButton.Left - 8;
             // Tabs are laid out right to left from the minimize button; hidden tabs take no space,
             // so showing the update tab shifts nothing to its right.
             foreach (ThemedTab w in new ThemedTab[] { optionsTab, aboutTab, setupTab, languageTab, themeTab, updateTab })
@@ -749,9 +749,9 @@ namespace App.Licensing
             // Each role part becomes its own rounded chip; the accent depends on which marker the
             // part contains, and the next chip starts 6 px after the previous one. A chip is 22 px
             // tall and its text width plus 18 px wide.
-            string[] idb = role.Split(new[] { Strings.ach() }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = role.Split(new[] { Strings.ach() }, StringSplitOptions.RemoveEmptyEntries);
             int x = e.CellBounds.X + 8, cy = e.CellBounds.Y + e.CellBounds.Height / 2;
-            foreach (string r in idb)
+            foreach (string r in parts)
             {
                 Color accent = r.Contains(Strings.acd()) ? ThemePalettes.Current.AccentPressed :
                                r.Contains(Strings.acf()) ? ThemePalettes.Current.Info : ThemePalettes.Current.Subtle;
@@ -911,10 +911,10 @@ namespace App.Licensing
         /// Returns the text between the first '(' and the last ')', or the whole string when the
         /// pair is missing or out of order.
         /// </summary>
-        static string InnerParens(string w)
+        static string InnerParens(string text)
         {
-            int q = w.IndexOf('('), r = w.LastIndexOf(')');
-            return q < 0 || r <= q ? w : w.Substring(q + 1, r - q - 1);
+            int open = text.IndexOf('('), close = text.LastIndexOf(')');
+            return open < 0 || close <= open ? text : text.Substring(open + 1, close - open - 1);
         }
 
         /// <summary>
@@ -1065,10 +1065,10 @@ namespace App.Licensing
             SetStatus(Localizer.Translate(Strings.agz()), ThemePalettes.Current.Accent);
             try
             {
-                int ms = (int)timeout.Value * 1000; string? sId = SelectedInterface;
+                int ms = (int)timeout.Value * 1000; string? adapterId = SelectedInterface;
                 // The scan runs on a pool thread so the window stays responsive; the one-off scan
                 // has no cancellation.
-                List<KnxDevice> found = await Task.Run(() => KnxDiscovery.Scan(ms, sId, default(CancellationToken)));
+                List<KnxDevice> found = await Task.Run(() => KnxDiscovery.Scan(ms, adapterId, default(CancellationToken)));
                 ShowDevices(found);
                 // Sets the baseline for the auto-scan comparison, so the first automatic round
                 // after a manual scan logs only changes since it.
@@ -1100,8 +1100,8 @@ namespace App.Licensing
         async Task ScanAndCompare(CancellationToken token)
         {
             SetStatus(Localizer.Translate(Strings.ahc()), ThemePalettes.Current.Accent);
-            int ms = (int)timeout.Value * 1000; string? sId = SelectedInterface;
-            List<KnxDevice> found = await Task.Run(() => KnxDiscovery.Scan(ms, sId, token), token);
+            int ms = (int)timeout.Value * 1000; string? adapterId = SelectedInterface;
+            List<KnxDevice> found = await Task.Run(() => KnxDiscovery.Scan(ms, adapterId, token), token);
             // A cancelled scan does not change the baseline or the grid, so a stopped loop leaves
             // the last full result.
             if (token.IsCancellationRequested) return;
