@@ -650,7 +650,7 @@ namespace App.Licensing
             g.AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle();
             void col(string prop, string hdr, int w)
             {
-                g.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = prop, HeaderText = hdr, FillWeight = (float)w });
+                g.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = prop, HeaderText = hdr, FillWeight = w });
             }
             col(Strings.aow(), Strings.afa(), 60); col(Strings.afd(), Strings.afd(), 130);
             col(Strings.aox(), Strings.aff(), 72); col(Strings.afi(), Strings.afi(), 38);
@@ -795,10 +795,10 @@ namespace App.Licensing
             float h = r.Height;
             using (var path = new GraphicsPath())
             {
-                path.AddLine((float)r.X, (float)r.Y, r.X + w, (float)r.Y);
-                path.AddLine(r.X + w, (float)r.Y, r.X + w, r.Y + h * 0.55f);
+                path.AddLine(r.X, r.Y, r.X + w, r.Y);
+                path.AddLine(r.X + w, r.Y, r.X + w, r.Y + h * 0.55f);
                 path.AddLine(r.X + w, r.Y + h * 0.55f, r.X + w / 2f, r.Y + h);
-                path.AddLine(r.X + w / 2f, r.Y + h, (float)r.X, r.Y + h * 0.55f);
+                path.AddLine(r.X + w / 2f, r.Y + h, r.X, r.Y + h * 0.55f);
                 path.CloseFigure();
                 using (var fill = new SolidBrush(color))
                     g.FillPath(fill, path);
@@ -1029,8 +1029,8 @@ namespace App.Licensing
             else
             {
                 autoScan.Outlined = true;
-                autoScan.FillColor = (Color?)null;
-                autoScan.HoverColor = (Color?)null;
+                autoScan.FillColor = null;
+                autoScan.HoverColor = null;
             }
             autoScan.Invalidate();
         }
